@@ -7,7 +7,7 @@ using Windows.Devices.Enumeration.Pnp;
 using Windows.Storage.Streams;
 using System.Threading.Tasks;
 using System.Threading;
-using DP_GARMERIO.Communication;
+using static DP_GARMERIO.Communication;
 using System.Linq;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -272,6 +272,16 @@ namespace DP_BRARAZO {
             }
 
             return result;
+        }
+
+        // ---------------------------------
+        // デバイスクローズ
+        // ---------------------------------
+        public void Close() {
+            log("Close");
+            IsOpen = false;
+            readCharacteristic.ValueChanged -= onReceiveData;
+            deviceService.Dispose();
         }
 
         // recvDataバッファ

@@ -10,6 +10,13 @@ namespace DP_GARMERIO
     /// </summary>
     class ClsCommon
     {
+        /// <summary>
+        /// 静的コンストラクタ（isHankakuが使うShift-JIS(932)を登録する）
+        /// </summary>
+        static ClsCommon()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
 
         #region 共通定数
 
