@@ -115,6 +115,7 @@ namespace DP_BRARAZO.Tests
             byte[] reply = communication.SendAndReceive(ClsCommand.GetSendCommand(0x10, new byte[] { 0x01, 0x02, 0x03 }));
             Assert.Equal(new byte[] { 0xA5, 0x00, 0x06, 0x00, 0x01, 0x02, 0x03, 0xA2, 0xA4 }, reply);
             lock (listener) { Assert.Equal(reply, listener.Received.Last()); }
+            Assert.False(communication.SendCommand(ClsCommand.GetSendCommand(0x10, new byte[13])));
             Assert.False(communication.open());
             communication.close();
 

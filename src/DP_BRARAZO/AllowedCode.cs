@@ -18,7 +18,7 @@ namespace DP_BRARAZO
         {
             // Characters 5 to 9 of the serial number are the model code. A shorter string or
             // non-digits make Substring or Parse throw.
-            ushort x = ushort.Parse(serial_no.Substring(4, 5));
+            int x = int.Parse(serial_no.Substring(4, 5));
 
             foreach (ushort i in allowCodePGB)
             {

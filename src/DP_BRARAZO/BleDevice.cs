@@ -126,11 +126,11 @@ namespace DP_BRARAZO {
                     string name = devInfo.Name;
                     string id = devInfo.Id;
                     // Only devices whose names start with the prefix are kept, and the rest of the
-                    // name is the serial number. Two devices with the same serial number would
-                    // make Add throw.
+                    // name is the serial number. Of two devices with the same serial number, the
+                    // last one's id is kept.
                     if (name.StartsWith(DEV_NAME_PREFIX)) {
                         string serial_no = name.Substring(DEV_NAME_PREFIX.Length);
-                        deviceMap.Add(serial_no, id);
+                        deviceMap[serial_no] = id;
                         serialnos.Add(serial_no);
                     }
                 }
@@ -172,7 +172,9 @@ namespace DP_BRARAZO {
             String dev_id;
             // deviceMap holds only what the latest scan found, so a device that has since dropped
             // out of range gives a null id here.
-            deviceMap.TryGetValue(serial_no, out dev_id);
+            lock (deviceMap) {
+                deviceMap.TryGetValue(serial_no, out dev_id);
+            }
             log("   dev_id = " + dev_id);
             if (dev_id == null) {
                 throw new ApplicationException("指定されたシリアルNo.は未登録です: " + serial_no);
@@ -316,7 +318,7 @@ namespace DP_BRARAZO {
         // --------------------
         // 送信
         // --------------------
-        public async void Write(byte[] data, int pos, int len) {
+        public void Write(byte[] data, int pos, int len) {
             log("Write: " + BitConverter.ToString(data));
 
             // One byte of every write goes to the sequence number. Payloads of 19 bytes or more
@@ -331,7 +333,8 @@ namespace DP_BRARAZO {
             Array.Copy(data, pos, buf, 1, len);
             var writer = new DataWriter();
             writer.WriteBytes(buf);
-            await writeCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse);
+            // The write is waited for here, so its errors reach the caller.
+            writeCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse).GetAwaiter().GetResult();
         }
 
         // --------------------
