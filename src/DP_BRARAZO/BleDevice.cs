@@ -184,12 +184,12 @@ namespace DP_BRARAZO {
             deviceService = await GattDeviceService.FromIdAsync(dev_id);
 
             // writer
-            var readers = deviceService.GetCharacteristics(WRITE_CHARACTERISTIC_UUID);
-            writeCharacteristic = readers[0];
+            var writers = deviceService.GetCharacteristics(WRITE_CHARACTERISTIC_UUID);
+            writeCharacteristic = writers[0];
 
             // reader
-            var writers = deviceService.GetCharacteristics(READ_CHARACTERISTIC_UUID);
-            readCharacteristic = writers[0];
+            var readers = deviceService.GetCharacteristics(READ_CHARACTERISTIC_UUID);
+            readCharacteristic = readers[0];
             readCharacteristic.ValueChanged += onReceiveData;
 
             popup.Show();
@@ -262,8 +262,8 @@ namespace DP_BRARAZO {
 
             // Connection state is read from the device container's System.Devices.Connected
             // property, looked up by the service id. If the id is not found, the result is false.
-            var devinfs1 = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(BLE_DEVICE_SERVICE_UUID), new string[] { DEVPKEY_Device_ContainerId });
-            foreach (var devinfo in devinfs1) {
+            var devinfs = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(BLE_DEVICE_SERVICE_UUID), new string[] { DEVPKEY_Device_ContainerId });
+            foreach (var devinfo in devinfs) {
                 if (!dev_id.Equals(devinfo.Id))
                     continue;
 
