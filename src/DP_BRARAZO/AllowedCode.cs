@@ -10,7 +10,7 @@ namespace DP_BRARAZO
         }
 
         // 許可コードチェック
-        static ushort[] allowCodePGB = { 0, 5300, 5301};
+        static ushort[] allowCodeRGB = { 0, 5300, 5301};
         static ushort[] allowCode4DG = { 5302 };
 
 
@@ -20,10 +20,10 @@ namespace DP_BRARAZO
             // non-digits make Substring or Parse throw.
             int x = int.Parse(serial_no.Substring(4, 5));
 
-            foreach (ushort i in allowCodePGB)
+            foreach (ushort i in allowCodeRGB)
             {
                 if (i == x) return TYPE.DP_RGB;
-            };
+            }
             foreach (ushort i in allowCode4DG)
             {
                 if (i == x) return TYPE.TC_4DG;
