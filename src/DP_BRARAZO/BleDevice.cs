@@ -329,7 +329,7 @@ namespace DP_BRARAZO {
      
             byte[] buf = new byte[len + 1];
             // Every outgoing command fits in a single frame, so its sequence number is always 0.
-            buf[0] = (byte)0;  // 先頭にデータ番号を付加
+            buf[0] = 0;  // 先頭にデータ番号を付加
             Array.Copy(data, pos, buf, 1, len);
             var writer = new DataWriter();
             writer.WriteBytes(buf);
@@ -384,8 +384,8 @@ namespace DP_BRARAZO {
                         // sequence number. A half-received packet is therefore abandoned as soon
                         // as a fragment numbered 0 arrives.
                         DiscardInBuffer();
-                        if ((byte)data[1] != 0xA5) {
-                            log("開始コードで無い: 0x" + ((byte)data[1]).ToString("X"));
+                        if (data[1] != DP_GARMERIO.ClsCommand.COMMAND_HEADER) {
+                            log("開始コードで無い: 0x" + data[1].ToString("X"));
                             return;
                         }
                         // Byte 1 is the 0xA5 start code, bytes 2-3 are a big-endian length and

@@ -37,19 +37,18 @@ namespace DP_GARMERIO
 
             // 入力に対して、長さプラス6バイト増えている
             result = new byte[SIZE_HEADER + datalen + SIZE_LENGTH + SIZE_CRC + SIZE_COMMAND];
-            result[0] = COMMAND_HEADER;
-            byte[] bytelength = new byte[2];
+            result[POS_HEADER] = COMMAND_HEADER;
             // The length field counts command, data and CRC but not the header or itself; for 3
             // data bytes it is 1 + 3 + 2 = 6.
-            bytelength = BitConverter.GetBytes((ushort)(SIZE_COMMAND + datalen + SIZE_CRC));
+            byte[] bytelength = BitConverter.GetBytes((ushort)(SIZE_COMMAND + datalen + SIZE_CRC));
             // BitConverter yields little-endian bytes on x86, so index 1 holds the high byte and
             // the field goes out big-endian.
-            result[1] = bytelength[1]; // 長さのMSBをセット
-            result[2] = bytelength[0]; // 長さのLSBをセット
-            result[3] = pCommandId;
+            result[POS_LENGTH] = bytelength[1]; // 長さのMSBをセット
+            result[POS_LENGTH + 1] = bytelength[0]; // 長さのLSBをセット
+            result[POS_COMMAND] = pCommandId;
 
             // Dataをコピー
-            System.Buffer.BlockCopy(pValue, 0, result, 4, datalen);
+            System.Buffer.BlockCopy(pValue, 0, result, POS_DATA, datalen);
 
             // CRC生成
             byte[] Crc = GetCRC(result, POS_CRC_START, SIZE_LENGTH + SIZE_COMMAND + datalen);
@@ -64,10 +63,9 @@ namespace DP_GARMERIO
         /// </summary>
         public static byte[] GetCRC(byte[] pValue, int pStart, int pLength)
         {
-            byte[] ret = new byte[2];
             byte[] tmpBuffer = new byte[pLength];
             Array.Copy(pValue, pStart, tmpBuffer, 0, pLength);
-            ret = BitConverter.GetBytes(ClsCRC.GetCRC16_CCIT_MSB(tmpBuffer));
+            byte[] ret = BitConverter.GetBytes(ClsCRC.GetCRC16_CCIT_MSB(tmpBuffer));
             // Intel→Motrolaの変換
             Array.Reverse(ret); 
             return ret;

@@ -205,7 +205,7 @@ namespace DP_GARMERIO
         public static bool GetBit(byte pValue, int pIndex)
         {
             // 指定されたビットより右・左はクリアして、右端のビットの値を取得する。
-            if ((byte)((byte)(pValue << (7 - pIndex)) >> 7) == 1)
+            if (((byte)(pValue << (7 - pIndex)) >> 7) == 1)
             {
                 return true;
             }
@@ -269,8 +269,6 @@ namespace DP_GARMERIO
         /// <returns></returns>
         public static byte[] ConvertDateTimeTo5Byte(DateTime pDateTime)
         {
-            byte[] ret = new byte[5];
-
             // Only the last two year digits are kept; 2024 becomes 24.
             byte yy = byte.Parse(pDateTime.ToString("yyyy").Substring(2, 2));
             byte mm = byte.Parse(pDateTime.ToString("MM"));
@@ -355,7 +353,7 @@ namespace DP_GARMERIO
             }
 
             // 末尾の空白削除
-            return Encoding.ASCII.GetString(pValue, pIndex, pLength).TrimEnd(new char[] { });
+            return Encoding.ASCII.GetString(pValue, pIndex, pLength).TrimEnd();
         }
 
         /// <summary>

@@ -205,8 +205,7 @@ namespace DP_GARMERIO
                     // タイムアウト
                     if (ClsCommon.GetElapsedTime(dtStart) > ClsCommon.TIMEOUT_RECEIVE_MSEC)
                     {
-                        var pp = "RECV: " + BitConverter.ToString(ans.ToArray(), 0, ans.ToArray().Length);
-                        log(pp);
+                        log("RECV: " + BitConverter.ToString(ans.ToArray(), 0, ans.ToArray().Length));
                         log("RECV: Timeout");
                         return null;
                     }
@@ -248,8 +247,7 @@ namespace DP_GARMERIO
                     }
                 }
                 var data = ans.ToArray();
-                var s = "RECV: " + BitConverter.ToString(data, 0, data.Length);
-                log(s);
+                log("RECV: " + BitConverter.ToString(data, 0, data.Length));
 
                 // CRC確認
                 byte[] Crc = ClsCommand.GetCRC(data, ClsCommand.POS_CRC_START, data.Length - ClsCommand.POS_CRC_START - ClsCommand.SIZE_CRC);
@@ -295,8 +293,7 @@ namespace DP_GARMERIO
 
                 if (pLogFlg)
                 {
-                    var s = "SEND: " + BitConverter.ToString(pSendData, 0, pSendData.Length);
-                    log(s);
+                    log("SEND: " + BitConverter.ToString(pSendData, 0, pSendData.Length));
                 }
             }
             catch (Exception e)
